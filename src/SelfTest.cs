@@ -449,9 +449,9 @@ namespace Clipbook
             ThrowsAny(() => Setup.Apply(dst, new byte[] { 1, 2 }, Setup.Sha256Hex(new byte[] { 1, 2 })), "exe でない物は入れない");
             Setup.Apply(dst, good, Setup.Sha256Hex(good));
             // The previous file is kept as a single .old* file beside the new one.
-            Check(File.ReadAllBytes(dst)[2] == 9 && Directory.GetFiles(root, "zunda-copipe.exe.old*").Length == 1, "合う物は入れ替え、前の版は .old に");
+            Check(File.ReadAllBytes(dst)[2] == 9 && Directory.GetFiles(root, Setup.ExeName + ".old*").Length == 1, "合う物は入れ替え、前の版は .old に");
             Setup.CleanOld(root);
-            Check(Directory.GetFiles(root, "zunda-copipe.exe.old*").Length == 0, "前の版の残りを片づける");
+            Check(Directory.GetFiles(root, Setup.ExeName + ".old*").Length == 0, "前の版の残りを片づける");
             // 消す（アンインストール）。レジストリは捨て場でだけ触る
             Console.WriteLine("■ 消す（アンインストール）");
             try
@@ -476,12 +476,12 @@ namespace Clipbook
                     var run = r.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run");
                     // The second Run value must survive, which proves that only this app's value
                     // is removed.
-                    try { run.SetValue("ZundaCopipe", exe); run.SetValue("OtherApp", "keep"); } finally { if (run != null) run.Dispose(); }
-                    using (var k = r.CreateSubKey("Software\\Google\\Chrome\\NativeMessagingHosts\\com.zunda.clipbook")) k.SetValue("", "x");
+                    try { run.SetValue(Setup.RunValue, exe); run.SetValue("OtherApp", "keep"); } finally { if (run != null) run.Dispose(); }
+                    using (var k = r.CreateSubKey("Software\\Google\\Chrome\\NativeMessagingHosts\\com.soldatro.clipbook")) k.SetValue("", "x");
                     Setup.RegisterUninstall(r, exe);
                     // ［アプリ］の一覧に載る（消すと --uninstall を呼ぶ）
                     string dn, us;
-                    using (var k = r.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ZundaCopipe")) { dn = k == null ? null : (string)k.GetValue("DisplayName"); us = k == null ? null : (string)k.GetValue("UninstallString"); }
+                    using (var k = r.OpenSubKey(Setup.UninstallKeyPath)) { dn = k == null ? null : (string)k.GetValue("DisplayName"); us = k == null ? null : (string)k.GetValue("UninstallString"); }
                     Check(dn == "ずんだコピペ" && us == "\"" + exe + "\" --uninstall", "［アプリ］の一覧に「ずんだコピペ」が載り、消すと --uninstall が呼ばれる");
                     // 残す：登録とショートカットと入口と本体は消えて、定型文と履歴はそのまま
                     string dataKeep = Path.Combine(dir, "u-data-keep"); Directory.CreateDirectory(dataKeep);
@@ -489,10 +489,10 @@ namespace Clipbook
                     // false keeps the data folder. Its final argument is 0 here and -1 in the
                     // second call.
                     Setup.Uninstall(r, startup, root2, dataKeep, false, 0);
-                    bool gone; using (var k = r.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ZundaCopipe")) gone = k == null;
+                    bool gone; using (var k = r.OpenSubKey(Setup.UninstallKeyPath)) gone = k == null;
                     bool runOk, otherOk;
-                    using (var runKey = r.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run")) { runOk = runKey.GetValue("ZundaCopipe") == null; otherOk = (string)runKey.GetValue("OtherApp") == "keep"; }
-                    bool childOk; using (var k = r.OpenSubKey("Software\\Google\\Chrome\\NativeMessagingHosts\\com.zunda.clipbook")) childOk = k == null;
+                    using (var runKey = r.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run")) { runOk = runKey.GetValue(Setup.RunValue) == null; otherOk = (string)runKey.GetValue("OtherApp") == "keep"; }
+                    bool childOk; using (var k = r.OpenSubKey("Software\\Google\\Chrome\\NativeMessagingHosts\\com.soldatro.clipbook")) childOk = k == null;
                     Check(gone && runOk && childOk, "消すと［アプリ］の一覧・サインインで起きる登録・Chrome の入口が外れる");
                     Check(otherOk && File.Exists(other) && !File.Exists(Path.Combine(startup, "ずんだコピペ.lnk")),
                           "ほかのアプリの登録とショートカットには触らない");

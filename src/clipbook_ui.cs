@@ -34,7 +34,7 @@ namespace Clipbook
         {
             return new Label { Text = text, Left = x, Top = y, Width = w, Height = h, ForeColor = muted ? Muted : Ink, Font = muted ? Small : Font };
         }
-        public static Button Button(string text, int x, int y, int w, bool primary)
+        public static Button Button(string text, int x, int y, int w, bool primary = false)
         {
             var b = new Button { Text = text, Left = x, Top = y, Width = w, Height = 34, FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand };
             b.FlatAppearance.BorderSize = primary ? 0 : 1;
