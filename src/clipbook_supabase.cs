@@ -45,7 +45,7 @@ namespace Clipbook
 
         static Dictionary<string, object> Call(string fn, object args)
         {
-            var req = (HttpWebRequest)WebRequest.Create(Url + fn);
+            var req = (HttpWebRequest)WebRequest.Create((Environment.GetEnvironmentVariable("CLIPBOOK_CLOUD") ?? Url) + fn);   // CLIPBOOK_CLOUD で別の置き場を指せる
             req.Method = "POST"; req.ContentType = "application/json"; req.Timeout = 30000;
             req.Headers["apikey"] = Key;
             var body = Encoding.UTF8.GetBytes(Json.Serialize(args));
