@@ -69,7 +69,7 @@ namespace Clipbook
             imp.Click += (s, e) => { var a = ImportRequested; if (a != null) a(); };
             Controls.Add(snip); Controls.Add(del); Controls.Add(imp);
 
-            KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) { Hide(); e.Handled = true; } };
+            KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape && !folders.DroppedDown) { Hide(); e.Handled = true; } };   // 開いた選択肢は Escape でそれだけ閉じる
             Deactivate += (s, e) => { if (!Busy) Hide(); };
             // × で閉じても捨てない（App が何度も出す）
             FormClosing += (s, e) => { if (e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; Hide(); } };
@@ -120,7 +120,7 @@ namespace Clipbook
                 string cur = names.Contains(wantFolder ?? "") ? wantFolder ?? "" : names.Contains(Folder ?? "") ? Folder : names.FirstOrDefault();
                 folders.Items.Clear();
                 foreach (var n in names) folders.Items.Add(n);
-                if (cur != null) folders.SelectedItem = cur;
+                folders.SelectedIndex = names.IndexOf(cur);
                 folders.Visible = rename.Visible = !OnHistoryTab;
 
                 shown.Clear();
