@@ -36,7 +36,7 @@ namespace Clipbook.Tests
             var app = new App(dir);
             try
             {
-                Assert.True(H.WaitFor(() => { Application.DoEvents(); return H.LogOf(dir).Contains("鍵を開けた"); }, 30000));
+                Assert.True(H.WaitFor(() => Opened(dir), 30000));
                 string text = "コピーした文 " + Guid.NewGuid();
                 Clipboard.SetText(text);
                 app.OnClipboard();
@@ -50,7 +50,71 @@ namespace Clipbook.Tests
                 Assert.Single(Directory.GetFiles(items, "*.cbk"));
                 Assert.DoesNotContain(text, Encoding.UTF8.GetString(File.ReadAllBytes(Directory.GetFiles(items, "*.cbk")[0])));
             }
-            finally { typeof(App).GetMethod("Quit", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(app, null); }
+            finally { Quit(app); }
+        }
+
+        const System.Reflection.BindingFlags Own = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        static void Quit(App app) { typeof(App).GetMethod("Quit", Own).Invoke(app, null); }
+
+        /// <summary>Opens the tray icon's menu (which builds it) and gives the item with that text.</summary>
+        static ToolStripItem Menu(App app, string text)
+        {
+            var menu = ((NotifyIcon)typeof(App).GetField("tray", Own).GetValue(app)).ContextMenuStrip;
+            menu.Show(0, 0);
+            var it = menu.Items.Cast<ToolStripItem>().First(i => i.Text == text);
+            menu.Close();
+            return it;
+        }
+
+        static bool Opened(string dir) { Application.DoEvents(); return H.LogOf(dir).Contains("鍵を開けた"); }
+
+        [Fact]
+        public void UnlockByPasswordSaysWhenItIsWrongAndLocksFromTheMenu()
+        {
+            var dir = H.Temp();
+            new KeyStore(dir).Create("pw");
+            Log.Dir = dir;
+            int asked = 0; string second = null;
+            var t = H.Answer("ずんだコピペの鍵を開ける", f =>
+            {
+                if (++asked == 2) second = string.Join(" ", f.Controls.OfType<Label>().Select(l => l.Text));
+                H.Find<TextBox>(f).Text = asked == 1 ? "wrong" : "pw";
+                H.Find<Button>(f, b => b.Text == "開ける").PerformClick();
+            });
+            var app = new App(dir);
+            try
+            {
+                Assert.True(H.WaitFor(() => Opened(dir), 60000));
+                Assert.Equal(2, asked);
+                Assert.Contains("パスワードが違います", second);
+                Assert.True(File.Exists(Path.Combine(dir, "key.auto")));
+                Menu(app, "鍵を閉じる").PerformClick();
+                Assert.Contains("鍵を閉じた（トレイから）", H.LogOf(dir));
+            }
+            finally { t.Dispose(); Quit(app); }
+        }
+
+        [Fact]
+        public void TrayMenuTurnsTheCopiedTextIntoASnippet()
+        {
+            byte[] key;
+            var dir = H.Keyed(out key);
+            Log.Dir = dir;
+            var app = new App(dir);
+            var t = H.Answer("定型文にする", f => H.Find<Button>(f, b => b.Text == "保存").PerformClick());
+            try
+            {
+                Assert.True(H.WaitFor(() => Opened(dir), 30000));
+                Clipboard.SetText("いつもお世話になっております。\r\n山田です");
+                Menu(app, "いまコピーしている物を定型文に").PerformClick();
+                var s = new Store(Path.Combine(dir, "repo", "items"), "test");
+                s.Open((byte[])key.Clone());
+                var sn = s.Visible().Single(i => i.IsSnippet);
+                Assert.Equal("いつもお世話になっております。\r\n山田です", sn.text);
+                Assert.Equal("いつもお世話になっております。  山田で", sn.name);
+                Assert.Equal("よく使う", sn.folder);
+            }
+            finally { t.Dispose(); Quit(app); }
         }
 
         [Fact]

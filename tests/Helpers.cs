@@ -77,6 +77,32 @@ namespace Clipbook.Tests
             return dir;
         }
 
+        /// <summary>Answers, on the UI thread, each modal window with that title as it opens, as a user would.</summary>
+        public static System.Windows.Forms.Timer Answer(string title, Action<System.Windows.Forms.Form> act)
+        {
+            var seen = new HashSet<System.Windows.Forms.Form>();
+            var t = new System.Windows.Forms.Timer { Interval = 200 };
+            t.Tick += (s, e) =>
+            {
+                foreach (var f in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToList())
+                    if (f.Visible && f.Text == title && seen.Add(f)) act(f);
+            };
+            t.Start();
+            return t;
+        }
+
+        public static T Find<T>(System.Windows.Forms.Control c, Func<T, bool> ok = null) where T : System.Windows.Forms.Control
+        {
+            foreach (System.Windows.Forms.Control x in c.Controls)
+            {
+                var t = x as T;
+                if (t != null && (ok == null || ok(t))) return t;
+                var d = Find(x, ok);
+                if (d != null) return d;
+            }
+            return null;
+        }
+
         public static void Kill(Process p)
         {
             try { if (!p.HasExited) { p.Kill(); p.WaitForExit(5000); } } catch (InvalidOperationException) { }

@@ -23,19 +23,7 @@ namespace Clipbook.Tests
             };
         }
 
-        static T Find<T>(Control c, Func<T, bool> ok = null) where T : Control
-        {
-            foreach (Control x in c.Controls)
-            {
-                var t = x as T;
-                if (t != null && (ok == null || ok(t))) return t;
-                var d = Find(x, ok);
-                if (d != null) return d;
-            }
-            return null;
-        }
-
-        static string[] Rows(ListForm f) { return Find<ListBox>(f).Items.Cast<object>().Select(o => o.ToString()).ToArray(); }
+        static string[] Rows(ListForm f) { return H.Find<ListBox>(f).Items.Cast<object>().Select(o => o.ToString()).ToArray(); }
 
         static void Key(Control c, Keys k)
         {
@@ -71,7 +59,7 @@ namespace Clipbook.Tests
                 f.OpenTarget(Shortcuts.History);
                 f.SetItems(Items());
                 f.ShowAt(10, 10);
-                var list = Find<ListBox>(f);
+                var list = H.Find<ListBox>(f);
                 list.SelectedIndex = 2;
                 Key(list, Keys.Enter);
                 Assert.Equal("h1", chosen.id);
@@ -93,17 +81,12 @@ namespace Clipbook.Tests
                 f.OpenTarget(Shortcuts.Snip("仕事"));
                 f.SetItems(Items());
                 f.ShowAt(10, 10);
-                var t = new Timer { Interval = 200 };
-                t.Tick += (s, e) =>
+                var t = H.Answer("フォルダの名前を変える", ask =>
                 {
-                    var ask = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == "フォルダの名前を変える");
-                    if (ask == null) return;
-                    t.Stop();
-                    Find<TextBox>(ask).Text = "お仕事";
-                    Find<Button>(ask, b => b.Text == "決める").PerformClick();
-                };
-                t.Start();
-                Find<Button>(f, b => b.Text == "名前を変える").PerformClick();
+                    H.Find<TextBox>(ask).Text = "お仕事";
+                    H.Find<Button>(ask, b => b.Text == "決める").PerformClick();
+                });
+                H.Find<Button>(f, b => b.Text == "名前を変える").PerformClick();
                 t.Dispose();
                 Assert.Equal(new[] { "a1", "a2" }, saved.Select(i => i.id).OrderBy(i => i).ToArray());
                 Assert.All(saved, i => Assert.Equal("お仕事", i.folder));
@@ -120,7 +103,7 @@ namespace Clipbook.Tests
                 f.OpenTarget(Shortcuts.History);
                 f.SetItems(Items());
                 f.ShowAt(10, 10);
-                var btn = Find<Button>(f, b => b.Text.StartsWith("キー"));
+                var btn = H.Find<Button>(f, b => b.Text.StartsWith("キー"));
                 btn.PerformClick();
                 btn.ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == Shortcuts.Label(TapDetector.LShift)).PerformClick();
                 Assert.Equal(Shortcuts.History, f.Hotkeys.TargetOf(TapDetector.LShift));
