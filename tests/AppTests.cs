@@ -69,6 +69,28 @@ namespace Clipbook.Tests
         static bool Opened(string dir) { Application.DoEvents(); return H.LogOf(dir).Contains("鍵を開けた"); }
 
         [Fact]
+        public void FirstRunMakesANewKeyFromThePasswordTwiceThenOffersTheBackup()
+        {
+            var dir = H.Temp();
+            Log.Dir = dir;
+            bool folderAsked = false;
+            var ts = new[]
+            {
+                H.Answer("ずんだコピペのはじめの準備", f => H.Find<Button>(f, b => b.Text == "鍵を新しく作る").PerformClick()),
+                H.Answer("鍵を新しく作る", f => { H.Find<TextBox>(f).Text = "pw"; H.Find<Button>(f, b => b.Text == "開ける").PerformClick(); }),
+                H.Answer("ずんだコピペ", f => H.Find<Button>(f, b => b.Text == "OK").PerformClick()),
+                H.Answer("Browse For Folder", f => { folderAsked = true; H.Find<Button>(f, b => b.Text == "Cancel").PerformClick(); }),
+            };
+            var app = new App(dir);
+            try
+            {
+                Assert.True(H.WaitFor(() => Opened(dir) && folderAsked, 60000));
+                Assert.Equal(64, new KeyStore(dir).Unlock("pw").Length);
+            }
+            finally { foreach (var t in ts) t.Dispose(); Quit(app); }
+        }
+
+        [Fact]
         public void UnlockByPasswordSaysWhenItIsWrongAndLocksFromTheMenu()
         {
             var dir = H.Temp();
