@@ -357,6 +357,9 @@ namespace Clipbook
         /// <summary>もう1台の PC で出した番号を打って、鍵を もらう（v0.9.1）</summary>
         void ReceiveHandoff()
         {
+            // A key already here is opened first, so the warning below can compare it and count
+            // its items.
+            if (master == null && keys.Exists) { AskUnlock("鍵を受け取る前に、いまの鍵を開けます。"); if (master == null) return; }
             // At most 5 attempts; a wrong length, a missing slot, or a failed unpack each use up
             // one attempt.
             for (int tries = 0; tries < 5; tries++)
@@ -622,7 +625,7 @@ namespace Clipbook
                 if (last == null) return;
                 followedUpTo = last.updated;
                 var data = new DataObject();
-                if (last.IsImage) using (var ms = new MemoryStream(Convert.FromBase64String(last.image))) data.SetImage(Image.FromStream(ms));
+                if (last.IsImage) data.SetImage(Image.FromStream(new MemoryStream(Convert.FromBase64String(last.image))));
                 else data.SetText(last.text ?? "", TextDataFormat.UnicodeText);
                 for (int tries = 0; ; tries++)
                 {
@@ -645,8 +648,7 @@ namespace Clipbook
                 DataObject data = new DataObject();
                 if (it.IsImage)
                 {
-                    using (var ms = new MemoryStream(Convert.FromBase64String(it.image)))
-                        data.SetImage(Image.FromStream(ms));
+                    data.SetImage(Image.FromStream(new MemoryStream(Convert.FromBase64String(it.image))));
                 }
                 else data.SetText(it.text ?? "", TextDataFormat.UnicodeText);
 
@@ -855,6 +857,7 @@ namespace Clipbook
             var have = new HashSet<string>(store.Visible().Where(i => i.IsSnippet).Select(i => i.text ?? ""));
             int added = 0, dup = 0, skip = 0, secrets = 0;
             var report = new List<string>();
+            var read = new List<string>();
             foreach (var f in files)
             {
                 Import.Result r;
@@ -865,6 +868,7 @@ namespace Clipbook
                     continue;
                 }
                 report.Add(System.IO.Path.GetFileName(f) + "：" + r.Items.Count + " 件（" + r.Shape + "）");
+                read.Add(f);
                 skip += r.Skipped;
                 foreach (var it in r.Items)
                 {
@@ -882,7 +886,7 @@ namespace Clipbook
                     "\r\n（もう片方の PC へは、ずんだコピペが暗号のまま届けます）";
             if (MessageBox.Show(msg, "ずんだコピペ", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
             {
-                foreach (var f in files) Wipe(f);
+                foreach (var f in read) Wipe(f);
                 MessageBox.Show("書き出した CSV を消しました。", "ずんだコピペ");
             }
         }
@@ -925,15 +929,16 @@ namespace Clipbook
             }
             var r = Import.Clipnote(dir);
             var have = new HashSet<string>(store.Visible().Where(i => i.IsSnippet).Select(i => i.text ?? ""));
-            int added = 0, dup = 0;
+            int added = 0, dup = 0, secrets = 0;
             foreach (var it in r.Items)
             {
                 if (have.Contains(it.text)) { dup++; continue; }       // 同じ文は置かない（いま ある物の上に 重ねない）
                 store.Put(it); have.Add(it.text); added++;
+                if (it.secret) secrets++;
             }
             Log.Write("clipnote から取り込んだ " + added + " 件（同じ物 " + dup + "・読めない " + r.Skipped + "）");
             MessageBox.Show("clipnote の定型文を " + added + " 件取り込みました（フォルダ「clipnote から」）。\r\n"
-                + "そのうちパスワードらしい " + r.Items.Count(i => i.secret) + " 件は、一覧で ●●● と出します（定型文を直す画面で外せます）。\r\n"
+                + "そのうちパスワードらしい " + secrets + " 件は、一覧で ●●● と出します（定型文を直す画面で外せます）。\r\n"
                 + (dup > 0 ? "すでにある物 " + dup + " 件は飛ばしました。\r\n" : "")
                 + (r.Skipped > 0 ? "読めなかった物 " + r.Skipped + " 件。\r\n" : ""),
                 "ずんだコピペ");

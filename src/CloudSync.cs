@@ -217,12 +217,12 @@ namespace Clipbook
                             foreach (var hit in Directory.GetFiles(dir, r.id + "_*.cbk"))
                             {
                                 string id; long v; string pc;
-                                // A file that can't be deleted is skipped and not counted as a
-                                // change.
+                                // A file that can't be deleted is skipped, not counted as a
+                                // change, and stays known so it is not pushed again.
                                 if (ParseName(hit, out id, out v, out pc) && v <= r.ver)
                                     try { File.Delete(hit); changed = true; } catch { }
                             }
-                            before.RemoveWhere(k => k.StartsWith(r.id + "_", StringComparison.OrdinalIgnoreCase));
+                            before.RemoveWhere(k => k.StartsWith(r.id + "_", StringComparison.OrdinalIgnoreCase) && !File.Exists(Path.Combine(dir, k)));
                             continue;
                         }
                         if (!IsNamePart(r.pc)) continue;

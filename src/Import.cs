@@ -33,8 +33,8 @@ namespace Clipbook
                 string c = first[i].Trim().ToLowerInvariant();
                 // Only the first row is read as a header; if no column name matches, hdr stays -1
                 // and Skip(0) keeps every row as data.
-                if (colGroup < 0 && Regex.IsMatch(c, @"(グループ|group|フォルダ|folder|分類)")) { colGroup = i; hdr = 0; }
-                else if (colName < 0 && Regex.IsMatch(c, @"(名前|タイトル|title|name|見出し|ラベル|label)")) { colName = i; hdr = 0; }
+                if (colGroup < 0 && Regex.IsMatch(c, @"^(定型文)?(グループ|group|フォルダ|folder|分類)")) { colGroup = i; hdr = 0; }
+                else if (colName < 0 && Regex.IsMatch(c, @"^(定型文)?(名前|タイトル|title|name|見出し|ラベル|label)")) { colName = i; hdr = 0; }
                 else if (colText < 0 && Regex.IsMatch(c, @"^(定型文|内容|本文|text|phrase|value|値|中身)")) { colText = i; hdr = 0; }
             }
             var data = rows.Skip(hdr + 1).ToList();

@@ -140,6 +140,65 @@ namespace Clipbook.Tests
         }
 
         [Fact]
+        public void CliborImportTakesTheCsvAndWipesOnlyTheFilesItRead()
+        {
+            byte[] key;
+            var dir = H.Keyed(out key);
+            Log.Dir = dir;
+            string good = Path.Combine(dir, "clibor.csv"), bad = Path.Combine(dir, "clibor2.csv");
+            File.WriteAllText(good, "グループ,タイトル,定型文\r\nよく使う,あいさつ,おはようございます\r\n", new UTF8Encoding(true));
+            File.WriteAllText(bad, "タイトル,定型文,メモ\r\n", new UTF8Encoding(true));
+            var app = new App(dir);
+            var t = H.Answer("ずんだコピペ", f => H.Find<Button>(f, b => b.Text == "Yes" || b.Text == "OK").PerformClick());
+            try
+            {
+                Assert.True(H.WaitFor(() => Opened(dir), 30000));
+                typeof(App).GetMethod("ImportClibor", Own, null, new[] { typeof(string[]) }, null).Invoke(app, new object[] { new[] { good, bad } });
+                Assert.False(File.Exists(good));
+                Assert.True(File.Exists(bad));
+                var s = new Store(Path.Combine(dir, "repo", "items"), "test");
+                s.Open((byte[])key.Clone());
+                Assert.Equal("Clibor：よく使う", s.Visible().Single(i => i.IsSnippet && i.text == "おはようございます").folder);
+            }
+            finally { t.Dispose(); Quit(app); }
+        }
+
+        [Fact]
+        public void ReceivingAKeyWhileLockedWarnsBeforeReplacingTheKeyHere()
+        {
+            byte[] key;
+            var dir = H.Keyed(out key);
+            Log.Dir = dir;
+            var s = new Store(Path.Combine(dir, "repo", "items"), "test");
+            s.Open((byte[])key.Clone());
+            s.Put(new Item { kind = "snippet", name = "n", text = "この PC の定型文" });
+            bool warned = false;
+            string code = Handoff.NewCode();
+            var ts = new[]
+            {
+                H.Answer("もう1台から番号で受け取る", f => { H.Find<TextBox>(f).Text = code; H.Find<Button>(f, b => b.Text == "決める").PerformClick(); }),
+                H.Answer("ずんだコピペ", f =>
+                {
+                    var no = H.Find<Button>(f, b => b.Text == "No");
+                    warned |= no != null;
+                    (no ?? H.Find<Button>(f, b => b.Text == "OK")).PerformClick();
+                }),
+            };
+            var app = new App(dir);
+            using (new CloudFixture())
+                try
+                {
+                    Assert.True(H.WaitFor(() => Opened(dir), 30000));
+                    new SupabaseCloud().HandoffPut(CloudSync.SlotOf(code), Handoff.Pack(Box.RandomBytes(64), code));
+                    Menu(app, "鍵を閉じる").PerformClick();
+                    Menu(app, "もう1台から番号で受け取る").PerformClick();
+                    Assert.True(warned);
+                    Assert.Equal(key, new KeyStore(dir).Unlock("pw"));
+                }
+                finally { foreach (var t in ts) t.Dispose(); Quit(app); }
+        }
+
+        [Fact]
         public void PipeAnswersTheChromeEditingScreen()
         {
             byte[] key;

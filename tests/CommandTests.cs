@@ -56,6 +56,11 @@ namespace Clipbook.Tests
             Assert.Contains("フォルダ（グループ）の数：2", o);
             Assert.Contains("パスワードの印を付ける物：1 件", o);
             Assert.Contains("名前が空で中身の頭を名前にした物：1 件", o);
+
+            File.WriteAllText(f, "お礼,Please write your name here\r\n署名,山田 花子（コミュニティセンター）\r\n", new UTF8Encoding(false));
+            o = H.Run("--import-check-clibor \"" + f + "\"", out code);
+            Assert.Contains("見出しの行 なし・中身＝2列目・名前＝1列目", o);
+            Assert.Contains("取り込める定型文：2 件", o);
         }
 
         [Fact]
