@@ -39,6 +39,7 @@ namespace Clipbook.Tests
                 Assert.True(H.WaitFor(() => Opened(dir), 30000));
                 string text = "コピーした文 " + Guid.NewGuid();
                 Clipboard.SetText(text);
+                Assert.True(H.WaitFor(() => Clipboard.GetText() == text, 10000));    // Mono's X clipboard can answer late
                 app.OnClipboard();
                 app.OnClipboard();
                 var items = Path.Combine(dir, "repo", "items");
