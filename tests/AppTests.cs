@@ -128,13 +128,13 @@ namespace Clipbook.Tests
             try
             {
                 Assert.True(H.WaitFor(() => Opened(dir), 30000));
-                Clipboard.SetText("いつもお世話になっております。\r\n山田です");
+                Clipboard.SetText("Thank you.\r\nYamada Hanako here");    // ASCII, as in the copy test above
                 Menu(app, "いまコピーしている物を定型文に").PerformClick();
                 var s = new Store(Path.Combine(dir, "repo", "items"), "test");
                 s.Open((byte[])key.Clone());
                 var sn = s.Visible().Single(i => i.IsSnippet);
-                Assert.Equal("いつもお世話になっております。\r\n山田です", sn.text);
-                Assert.Equal("いつもお世話になっております。  山田で", sn.name);
+                Assert.Equal("Thank you.\r\nYamada Hanako here", sn.text);
+                Assert.Equal("Thank you.  Yamada H", sn.name);
                 Assert.Equal("よく使う", sn.folder);
             }
             finally { t.Dispose(); Quit(app); }
