@@ -58,7 +58,7 @@ namespace Clipbook
                     if (best >= 0) { if (colGroup < 0) colGroup = colText; colText = best; }
                 }
             }
-            if (colText < 0)
+            if (colText < 0 && data.Count > 0)
             {
                 int best = -1; double bestAvg = -1;
                 for (int c = 0; c < maxw; c++)
@@ -71,7 +71,7 @@ namespace Clipbook
                 }
                 colText = best;
             }
-            if (colGroup < 0 && maxw >= 3)
+            if (colGroup < 0 && maxw >= 3 && data.Count > 0)
             {
                 for (int c = 0; c < maxw; c++)
                 {

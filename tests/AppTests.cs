@@ -148,9 +148,11 @@ namespace Clipbook.Tests
             Log.Dir = dir;
             string good = Path.Combine(dir, "clibor.csv"), bad = Path.Combine(dir, "clibor2.csv");
             File.WriteAllText(good, "グループ,タイトル,定型文\r\nよく使う,あいさつ,おはようございます\r\n", new UTF8Encoding(true));
-            File.WriteAllText(bad, "タイトル,定型文,メモ\r\n", new UTF8Encoding(true));
+            File.WriteAllText(bad, "タイトル,定型文\r\n控え,ひかえ\r\n", new UTF8Encoding(true));
+            // Another program (a spreadsheet, say) holds the second CSV until the first message.
+            var held = new FileStream(bad, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
             var app = new App(dir);
-            var t = H.Answer("ずんだコピペ", f => H.Find<Button>(f, b => b.Text == "Yes" || b.Text == "OK").PerformClick());
+            var t = H.Answer("ずんだコピペ", f => { held.Dispose(); H.Find<Button>(f, b => b.Text == "Yes" || b.Text == "OK").PerformClick(); });
             try
             {
                 Assert.True(H.WaitFor(() => Opened(dir), 30000));

@@ -61,6 +61,10 @@ namespace Clipbook.Tests
             o = H.Run("--import-check-clibor \"" + f + "\"", out code);
             Assert.Contains("見出しの行 なし・中身＝2列目・名前＝1列目", o);
             Assert.Contains("取り込める定型文：2 件", o);
+
+            File.WriteAllText(f, "名前,定型文,メモ\r\n", new UTF8Encoding(false));
+            o = H.Run("--import-check-clibor \"" + f + "\"", out code);
+            Assert.Contains("取り込める定型文：0 件", o);
         }
 
         [Fact]
