@@ -136,7 +136,7 @@ namespace Clipbook
             // thread through host.Invoke to keep store and form access on one thread.
             pipe = new PipeServer(data, req => (Dictionary<string, object>)
                 host.Invoke(new Func<Dictionary<string, object>>(() => OnRequest(req))));
-            Log.Write("起きた " + Environment.MachineName + " 版 2026.11.14.1");
+            Log.Write("起きた " + Environment.MachineName + " 版 " + Clipbook.Setup.Version);
 
             // テスト版には触れない（置きどころを勝手に書き換えない）— v0.9
             var me = Application.ExecutablePath;
@@ -255,7 +255,7 @@ namespace Clipbook
                     {
                         Title = "USB の「コピペ帳の鍵の控え.txt」を選ぶ",
                         Filter = "コピペ帳の鍵の控え|コピペ帳の鍵の控え.txt|すべてのテキスト|*.txt",
-                        FileName = "コピペ帳の鍵の控え.txt",
+                        FileName = KeyStore.BackupName,
                     };
                     using (dlg) { if (dlg.ShowDialog() != DialogResult.OK) return; path = dlg.FileName; }
                 }
@@ -334,7 +334,7 @@ namespace Clipbook
             catch (Exception e) { MessageBox.Show("置き場に届きませんでした（インターネットを確かめてください）：" + e.Message, "ずんだコピペ"); return; }
             Log.Write("もう1台へ鍵を渡す番号を出した（10分）");
             // 約束の時間が過ぎたら、取られていなくても 自分で消す
-            var stop = new System.Windows.Forms.Timer { Interval = 10 * 60 * 1000 };
+            var stop = new System.Windows.Forms.Timer { Interval = Handoff.MinutesValid * 60 * 1000 };
             stop.Tick += (s, e) => { stop.Stop(); stop.Dispose(); RemoveHandoff(slot, "期限が来た"); };
             stop.Start();
             using (var w = Ui.Base("もう1台に鍵を渡す", 460, 220))
@@ -429,11 +429,11 @@ namespace Clipbook
                 try
                 {
                     if (d.DriveType != DriveType.Removable || !d.IsReady) continue;
-                    var p = System.IO.Path.Combine(d.RootDirectory.FullName, "コピペ帳の鍵の控え.txt");
+                    var p = System.IO.Path.Combine(d.RootDirectory.FullName, KeyStore.BackupName);
                     if (System.IO.File.Exists(p)) hits.Add(p);
                     foreach (var sub in System.IO.Directory.GetDirectories(d.RootDirectory.FullName))
                     {
-                        var q = System.IO.Path.Combine(sub, "コピペ帳の鍵の控え.txt");
+                        var q = System.IO.Path.Combine(sub, KeyStore.BackupName);
                         if (System.IO.File.Exists(q)) hits.Add(q);
                     }
                 }
@@ -581,7 +581,7 @@ namespace Clipbook
                     string target = hotkeys.TargetOf(tap);
                     // A bare left or right Ctrl tap always opens the list, with no target; other
                     // taps open it only when a shortcut maps them to a target.
-                    if (target != null || tap == "LCtrl" || tap == "RCtrl")
+                    if (target != null || tap == TapDetector.LCtrl || tap == TapDetector.RCtrl)
                         host.BeginInvoke(new Action(() => ShowList(atMouse: false, target: target)));
                 }
             }
@@ -596,7 +596,7 @@ namespace Clipbook
             prevWindow = Native.GetForegroundWindow();
             int x, y;
             if (atMouse || !Native.CaretPos(prevWindow, out x, out y))
-            { var p = System.Windows.Forms.Cursor.Position; x = p.X; y = Cursor.Position.Y; }
+            { var p = Cursor.Position; x = p.X; y = p.Y; }
             listForm.OpenTarget(target);
             listForm.SetItems(store.Visible());
             listForm.ShowAt(x, y);
@@ -968,7 +968,7 @@ namespace Clipbook
             var status = Sync != null ? Sync.Status : "同期：まだつないでいません";
             var info = new ToolStripMenuItem(status) { Enabled = false };
             m.Items.Add(info);
-            m.Items.Add(new ToolStripMenuItem("版 2026.11.14.1") { Enabled = false });
+            m.Items.Add(new ToolStripMenuItem("版 " + Clipbook.Setup.Version) { Enabled = false });
             m.Items.Add(new ToolStripSeparator());
             // 入れた場所から動いているときだけ、消す を出す
             if (!TestMode && Clipbook.Setup.IsInstalled(Application.ExecutablePath, Clipbook.Setup.InstallDir))

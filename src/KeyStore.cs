@@ -35,7 +35,7 @@ namespace Clipbook
             if (Exists) throw new InvalidOperationException("鍵はもうあります");
             // The key is always 64 bytes; UseReceived, ImportMaster, ImportBackup and TryAuto all
             // reject any other length.
-            byte[] master = Box.RandomBytes(64);
+            byte[] master = Box.RandomBytes(Box.KeyLen);
             Write(master, password);
             return master;
         }
@@ -98,7 +98,7 @@ namespace Clipbook
         /// 鍵は自動起動キーとして置く。</summary>
         public void UseReceived(byte[] master)
         {
-            if (master == null || master.Length != 64)
+            if (master == null || master.Length != Box.KeyLen)
                 throw new BoxException("鍵の長さが違います");
             // A box wrapped by another user or PC can't be opened here, so it is removed and only
             // the auto key is kept.
@@ -110,7 +110,7 @@ namespace Clipbook
         /// 戻った鍵を返す。</summary>
         public byte[] ImportMaster(byte[] master, string password)
         {
-            if (master == null || master.Length != 64)
+            if (master == null || master.Length != Box.KeyLen)
                 throw new BoxException("鍵の長さが違います");
             Write(master, password);
             return master;
@@ -146,7 +146,7 @@ namespace Clipbook
                     DataProtectionScope.CurrentUser);
                 // A wrong length is treated like a missing file, and the caller falls back to
                 // asking for the password.
-                return inner.Length == 64 ? inner : null;
+                return inner.Length == Box.KeyLen ? inner : null;
             }
             catch (CryptographicException)
             {
@@ -178,7 +178,7 @@ namespace Clipbook
                 throw new BoxException("コピペ帳の鍵の控えではありません");
             // Malformed Base64 throws FormatException, not BoxException.
             byte[] master = Convert.FromBase64String(lines[1].Trim());
-            if (master.Length != 64) throw new BoxException("控えが壊れています");
+            if (master.Length != Box.KeyLen) throw new BoxException("控えが壊れています");
             Write(master, password);
             return master;
         }

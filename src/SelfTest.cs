@@ -58,7 +58,7 @@ namespace Clipbook
             Log.Dir = dir;
 
             Console.WriteLine("■ 暗号");
-            var key = Box.RandomBytes(64);
+            var key = Box.RandomBytes(Box.KeyLen);
             var plain = Encoding.UTF8.GetBytes("TEST-SECRET-ずんだ-1234");
             var sealedB = Box.Seal(key, plain);
             Check(Encoding.UTF8.GetString(Box.Open(key, sealedB)) == "TEST-SECRET-ずんだ-1234", "往復で戻る");
@@ -66,7 +66,7 @@ namespace Clipbook
             // Flipping a single bit of the sealed bytes must be enough for Open to reject them.
             var tam = (byte[])sealedB.Clone(); tam[30] ^= 1;
             Throws(() => Box.Open(key, tam), "書き換えたらはじく");
-            Throws(() => Box.Open(Box.RandomBytes(64), sealedB), "別の鍵ではじく");
+            Throws(() => Box.Open(Box.RandomBytes(Box.KeyLen), sealedB), "別の鍵ではじく");
 
             Console.WriteLine("■ 鍵の箱");
             var ks1 = new KeyStore(Path.Combine(dir, "pc1"));
@@ -369,7 +369,7 @@ namespace Clipbook
             Check(!cloud.Rows.Values.Any(r => r.blob != null && Contains(r.blob, "sync-")), "置き場に平文が無い");
             // 持ち主が違う PC にはつながらない
             var syncC = new CloudSync(Path.Combine(dir, "cloudC", "items"), Path.Combine(dir, "cloudC", "state.json"), cloud, null, false);
-            syncC.SetKey(Box.RandomBytes(64));
+            syncC.SetKey(Box.RandomBytes(Box.KeyLen));
             System.Threading.Thread.Sleep(300);
             syncC.Round();
             // A PC with a random key gets a different secret, so it pulls nothing from the same
@@ -395,7 +395,7 @@ namespace Clipbook
             Check(got != null && Handoff.Unpack(got, code).SequenceEqual(key), "番号で置き場から受け取ると同じ鍵");
             Check(cloud.HandoffTake(CloudSync.SlotOf(code)) == null, "受け取ったら置き場から消える");
             // 合い言葉は鍵から作る（同じ鍵なら同じ・違う鍵なら違う）
-            Check(CloudSync.SecretOf(key) == CloudSync.SecretOf((byte[])key.Clone()) && CloudSync.SecretOf(key) != CloudSync.SecretOf(Box.RandomBytes(64)), "同じ鍵なら同じ合い言葉・違う鍵なら違う");
+            Check(CloudSync.SecretOf(key) == CloudSync.SecretOf((byte[])key.Clone()) && CloudSync.SecretOf(key) != CloudSync.SecretOf(Box.RandomBytes(Box.KeyLen)), "同じ鍵なら同じ合い言葉・違う鍵なら違う");
 
             // 部屋の扉：申し込みをしていない PC では、クラウドに行かない・手元の物もそのまま。
             // 申し込みが済んだら送る。
@@ -473,7 +473,7 @@ namespace Clipbook
                     string other = Path.Combine(startup, "ほかのアプリ.lnk");
                     // This shortcut belongs to another app and must survive the uninstall.
                     File.WriteAllText(other, "x");
-                    var run = r.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run");
+                    var run = r.CreateSubKey(Setup.RunKeyPath);
                     // The second Run value must survive, which proves that only this app's value
                     // is removed.
                     try { run.SetValue(Setup.RunValue, exe); run.SetValue("OtherApp", "keep"); } finally { if (run != null) run.Dispose(); }
@@ -491,7 +491,7 @@ namespace Clipbook
                     Setup.Uninstall(r, startup, root2, dataKeep, false, 0);
                     bool gone; using (var k = r.OpenSubKey(Setup.UninstallKeyPath)) gone = k == null;
                     bool runOk, otherOk;
-                    using (var runKey = r.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run")) { runOk = runKey.GetValue(Setup.RunValue) == null; otherOk = (string)runKey.GetValue("OtherApp") == "keep"; }
+                    using (var runKey = r.OpenSubKey(Setup.RunKeyPath)) { runOk = runKey.GetValue(Setup.RunValue) == null; otherOk = (string)runKey.GetValue("OtherApp") == "keep"; }
                     bool childOk; using (var k = r.OpenSubKey("Software\\Google\\Chrome\\NativeMessagingHosts\\com.soldatro.clipbook")) childOk = k == null;
                     Check(gone && runOk && childOk, "消すと［アプリ］の一覧・サインインで起きる登録・Chrome の入口が外れる");
                     Check(otherOk && File.Exists(other) && !File.Exists(Path.Combine(startup, "ずんだコピペ.lnk")),

@@ -51,8 +51,8 @@ public static class Setup {
         }
         File.Move(dst + ".tmp", dst);
         if (runAtSignIn) {
-            using (Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RunKey))
-                k.SetValue(RunName, "\"" + dst + "\"");
+            using (Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RunKeyPath))
+                k.SetValue(RunValue, "\"" + dst + "\"");
             string startup = Environment.GetFolderPath(Environment.SpecialFolder.Startup);
             // Startup-folder shortcuts would start the program a second time alongside the Run
             // value. Failing to remove one does not stop the install.
@@ -65,20 +65,16 @@ public static class Setup {
         return dst;
     }
 
-    const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
-    const string RunName = "SoldatroCopipe";
-
     public const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
     public const string RunValue = "SoldatroCopipe";
     public const string UninstallKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\SoldatroCopipe";
-    const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\SoldatroCopipe";
     const string ChromeHostKey = @"Software\Google\Chrome\NativeMessagingHosts\com.soldatro.clipbook";
 
     /// <summary>設定→アプリ に出す。</summary>
     public static void RegisterUninstall(string exe) { RegisterUninstall(Microsoft.Win32.Registry.CurrentUser, exe); }
     public static void RegisterUninstall(Microsoft.Win32.RegistryKey hkcu, string exe) {
         try {
-            using (Microsoft.Win32.RegistryKey k = hkcu.CreateSubKey(UninstallKey)) {
+            using (Microsoft.Win32.RegistryKey k = hkcu.CreateSubKey(UninstallKeyPath)) {
                 k.SetValue("DisplayName", "ずんだコピペ");
                 k.SetValue("DisplayVersion", Version);
                 k.SetValue("Publisher", "サンプル発行元");
@@ -105,12 +101,12 @@ public static class Setup {
 
     public static void Uninstall(Microsoft.Win32.RegistryKey hkcu, string startup,
                                  string dir, string dataDir, bool removeData, int waitPid = -1) {
-        try { using (Microsoft.Win32.RegistryKey k = hkcu.OpenSubKey(RunKey, true)) if (k != null) k.DeleteValue(RunName, false); } catch { }
+        try { using (Microsoft.Win32.RegistryKey k = hkcu.OpenSubKey(RunKeyPath, true)) if (k != null) k.DeleteValue(RunValue, false); } catch { }
         foreach (string lnk in new[] { "ずんだコピペ.lnk", "コピペ帳.lnk" })
             try { string p = Path.Combine(startup, lnk); if (File.Exists(p)) File.Delete(p); } catch { }
         // With false, DeleteSubKeyTree does not throw on a missing key, so uninstall can run
         // again.
-        try { hkcu.DeleteSubKeyTree(UninstallKey, false); } catch { }
+        try { hkcu.DeleteSubKeyTree(UninstallKeyPath, false); } catch { }
         try { hkcu.DeleteSubKeyTree(ChromeHostKey, false); } catch { }
         // Data is removed only on request; otherwise the item files stay on disk.
         if (removeData) try { if (Directory.Exists(dataDir)) Directory.Delete(dataDir, true); } catch { }
