@@ -753,7 +753,7 @@ namespace Clipbook
         {
             var ans = new Dictionary<string, object>();
             object op0; string op = req.TryGetValue("op", out op0) ? Convert.ToString(op0) : "";
-            Func<string, string> S = k => { object v; return req.TryGetValue(k, out v) && v != null ? Convert.ToString(v) : null; };
+            Func<string, string> Arg = k => { object v; return req.TryGetValue(k, out v) && v != null ? Convert.ToString(v) : null; };
             if (op == "unlock")
             {
                 AskUnlock("Chrome の直す画面から、鍵を開けます。");
@@ -773,30 +773,30 @@ namespace Clipbook
                     }).ToList();
                     break;
                 case "reveal":
-                    var hit = store.Get(S("itemId"));
+                    var hit = store.Get(Arg("itemId"));
                     if (hit == null) ans["error"] = "見つかりません";
                     else { Log.Write("直す画面で中身を見せた（1件）"); ans["text"] = hit.text; }
                     break;
                 case "put":
-                    string id = S("itemId");
+                    string id = Arg("itemId");
                     // An empty itemId creates a new snippet, otherwise the existing item is
                     // edited; an id that is no longer in the store is an error.
                     Item it = String.IsNullOrEmpty(id) ? new Item { kind = "snippet" } : store.Get(id);
                     if (it == null) { ans["error"] = "見つかりません（もう片方の PC で消されたかもしれません）"; break; }
                     it.kind = "snippet";
-                    it.name = (S("name") ?? "").Trim();
-                    it.folder = (S("folder") ?? "").Trim();
+                    it.name = (Arg("name") ?? "").Trim();
+                    it.folder = (Arg("folder") ?? "").Trim();
                     // A blank folder becomes the default folder "よく使う".
                     if (it.folder.Length == 0) it.folder = "よく使う";
                     it.secret = req.ContainsKey("secret") && req["secret"] is bool && (bool)req["secret"];
-                    var tx = S("text"); if (tx != null && !it.IsImage) it.text = tx;   // 画像の定型文は 文字に変えない
+                    var tx = Arg("text"); if (tx != null && !it.IsImage) it.text = tx;   // 画像の定型文は 文字に変えない
                     // The name is checked after the fields are set but before Put, so an empty
                     // name stores nothing, though the in-memory item has already been changed.
                     if (it.name.Length == 0) { ans["error"] = "名前を入れてください"; break; }
                     store.Put(it);
                     ans["itemId"] = it.id;
                     break;
-                case "delete": store.Delete(S("itemId")); ans["ok"] = true; break;
+                case "delete": store.Delete(Arg("itemId")); ans["ok"] = true; break;
                 default: ans["error"] = "知らない頼み"; break;
             }
             return ans;

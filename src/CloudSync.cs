@@ -181,13 +181,13 @@ namespace Clipbook
                     push.Add(new CloudRow { id = id, ver = ver, pc = pc, blob = b });
                 }
                 // 消えた分 → id を空罐にしてゆく（手元になくなった id だけ。ver は今の暦）
-                var now = new HashSet<string>(files.Select(f => { string id; long v; string pc; return ParseName(f, out id, out v, out pc) ? id : ""; }));
+                var idsHere = new HashSet<string>(files.Select(f => { string id; long v; string pc; return ParseName(f, out id, out v, out pc) ? id : ""; }));
                 var goneIds = new HashSet<string>();
                 foreach (var f in before)
                 {
                     string id; long v; string pc;
                     if (!ParseName(f, out id, out v, out pc)) continue;
-                    if (now.Contains(id)) continue;
+                    if (idsHere.Contains(id)) continue;
                     if (!goneIds.Add(id)) continue;        // 同じ id は一度だけ（同じ ver で入ると、向こうが捨てる）
                     // A deletion gets a new version from now, so it beats the versions that came
                     // before it.
@@ -248,12 +248,12 @@ namespace Clipbook
                 }
 
                 // 手元にもう無いものは、知らないものから外す
-                var now2 = new HashSet<string>(Directory.GetFiles(dir, "*.cbk").Select(Path.GetFileName), StringComparer.OrdinalIgnoreCase);
+                var namesAfter = new HashSet<string>(Directory.GetFiles(dir, "*.cbk").Select(Path.GetFileName), StringComparer.OrdinalIgnoreCase);
                 // 同じ id の別の版が手元にある時だけ外す
-                var nowIds = localIdsAfter(now2);
+                var idsAfter = IdsOf(namesAfter);
                 // A name missing here is dropped only if another version of the same id is
                 // present; otherwise it is kept, so its loss can be sent as a delete.
-                before.RemoveWhere(k => !now2.Contains(k) && nowIds.Contains(IdOf(k)));
+                before.RemoveWhere(k => !namesAfter.Contains(k) && idsAfter.Contains(IdOf(k)));
                 st.known = before.ToList();
                 File.WriteAllText(stateFile + ".tmp", Json.Serialize(st));
                 if (File.Exists(stateFile)) File.Delete(stateFile);
@@ -307,7 +307,7 @@ namespace Clipbook
             string id; long v; string pc;
             return ParseName(name, out id, out v, out pc) ? id : "";
         }
-        static HashSet<string> localIdsAfter(HashSet<string> names) { return new HashSet<string>(names.Select(IdOf)); }
+        static HashSet<string> IdsOf(HashSet<string> names) { return new HashSet<string>(names.Select(IdOf)); }
 
         // 受け渡しの箱のなまえ（slot）を、札から作る
         public static string SlotOf(string code)

@@ -11,7 +11,7 @@ namespace Clipbook
     public static class Handoff
     {
         public const string Dir = "handoff";
-        public const string File_ = "key.cbh";
+        public const string FileName = "key.cbh";
         public const int MinutesValid = 10;
 
         // 読み上げても間違えにくい 31 字
@@ -23,7 +23,7 @@ namespace Clipbook
         static readonly byte[] Head = Encoding.ASCII.GetBytes("CBH1");
         const int Iter = 200000;
 
-        public static string PathIn(string repo) { return Path.Combine(repo, Dir, File_); }
+        public static string PathIn(string repo) { return Path.Combine(repo, Dir, FileName); }
 
         /// <summary>番号をつくる。20 字 ＝ 約 99 ビット。</summary>
         public static string NewCode()

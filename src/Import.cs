@@ -98,14 +98,14 @@ namespace Clipbook
                     { colName = c; break; }
                 }
             }
-            string file0 = "Clibor：" + Path.GetFileNameWithoutExtension(file);
+            string fileFolder = "Clibor：" + Path.GetFileNameWithoutExtension(file);
             foreach (var row in data)
             {
                 string value = colText >= 0 && colText < row.Count ? row[colText] : "";
                 if (value.Length == 0) { r.Skipped++; continue; }
                 string label = colName >= 0 && colName < row.Count ? row[colName] : "";
                 // A row with an empty group cell goes into a folder named after the file.
-                string folder = colGroup >= 0 && colGroup < row.Count && row[colGroup].Trim().Length > 0 ? "Clibor：" + row[colGroup].Trim() : file0;
+                string folder = colGroup >= 0 && colGroup < row.Count && row[colGroup].Trim().Length > 0 ? "Clibor：" + row[colGroup].Trim() : fileFolder;
                 r.Items.Add(Make(label, value, folder));
             }
             r.Shape = "列 " + maxw + "・見出しの行 " + (hdr >= 0 ? "あり" : "なし") + "・中身＝" + (colText + 1) + "列目・名前＝" + (colName >= 0 ? (colName + 1) + "列目" : "なし（中身の頭）") + "・グループ＝" + (colGroup >= 0 ? (colGroup + 1) + "列目" : "なし（ファイル名）");

@@ -64,8 +64,8 @@ namespace Clipbook
             Check(Encoding.UTF8.GetString(Box.Open(key, sealedB)) == "TEST-SECRET-ずんだ-1234", "往復で戻る");
             Check(!Contains(sealedB, "TEST-SECRET-ずんだ-1234"), "暗号の中に平文が無い");
             // Flipping a single bit of the sealed bytes must be enough for Open to reject them.
-            var tam = (byte[])sealedB.Clone(); tam[30] ^= 1;
-            Throws(() => Box.Open(key, tam), "書き換えたらはじく");
+            var tampered = (byte[])sealedB.Clone(); tampered[30] ^= 1;
+            Throws(() => Box.Open(key, tampered), "書き換えたらはじく");
             Throws(() => Box.Open(Box.RandomBytes(Box.KeyLen), sealedB), "別の鍵ではじく");
 
             Console.WriteLine("■ 鍵の箱");
@@ -189,7 +189,7 @@ namespace Clipbook
                 // keys.
                 sc.Set("RShift", "hist"); // 付け直すと前の所からは消える
                 Check(sc.TargetOf("RShift") == "hist" && sc.KeysFor(Shortcuts.Snip("仕事")).Count == 0, "同じキーは1か所だけ（付け直すと前の所から移る）");
-                foreach (var k4 in Shortcuts.All) sc.Set(k4, Shortcuts.Snip("f" + k4));
+                foreach (var k in Shortcuts.All) sc.Set(k, Shortcuts.Snip("f" + k));
                 sc.Set("Alt", "hist");
                 // "Alt" is not in Shortcuts.All, so setting it is ignored and the count stays at
                 // the four allowed keys.
@@ -216,12 +216,12 @@ namespace Clipbook
             string cn = Path.Combine(dir, "clipsave"); Directory.CreateDirectory(cn);
             // Code page 932 is used because these sample files are written in that encoding and
             // must be read as such.
-            var big = Encoding.GetEncoding(932);
-            File.WriteAllBytes(Path.Combine(cn, "SAVE0001.cln"), big.GetBytes("11111111;;;TEXTDATA;;;001;メール;;;0;;;taro@example.com"));
-            File.WriteAllBytes(Path.Combine(cn, "SAVE0002.cln"), big.GetBytes("11111111;;;TEXTDATA;;;002;ログイン;;;0;;;Abc12345xyz"));
+            var sjis = Encoding.GetEncoding(932);
+            File.WriteAllBytes(Path.Combine(cn, "SAVE0001.cln"), sjis.GetBytes("11111111;;;TEXTDATA;;;001;メール;;;0;;;taro@example.com"));
+            File.WriteAllBytes(Path.Combine(cn, "SAVE0002.cln"), sjis.GetBytes("11111111;;;TEXTDATA;;;002;ログイン;;;0;;;Abc12345xyz"));
             // Both the body's CRLF and a ";;;" inside the body must survive, even though ";;;" is
             // the field separator.
-            File.WriteAllBytes(Path.Combine(cn, "SAVE0003.cln"), big.GetBytes("11111111;;;TEXTDATA;;;003;あいさつ;;;0;;;お世話になっております。\r\n;;;の入った文"));
+            File.WriteAllBytes(Path.Combine(cn, "SAVE0003.cln"), sjis.GetBytes("11111111;;;TEXTDATA;;;003;あいさつ;;;0;;;お世話になっております。\r\n;;;の入った文"));
             var cbook = Import.Clipnote(cn);
             Check(cbook.Items.Count == 3, "3件とも読める");
             Check(cbook.Items[0].name == "メール" && cbook.Items[0].text == "taro@example.com" && !cbook.Items[0].secret,
@@ -233,32 +233,32 @@ namespace Clipbook
             Console.WriteLine("■ Clibor の取り込み（CSV の形が違っても読む）");
             string cli = Path.Combine(dir, "clibor"); Directory.CreateDirectory(cli);
             // 見出しあり・UTF-8(BOM)・引用符つき
-            string cy = Path.Combine(cli, "見出しあり.csv");
+            string withHeader = Path.Combine(cli, "見出しあり.csv");
             // A quoted field that holds a CRLF and a comma must stay a single value.
-            File.WriteAllText(cy, "グループ,タイトル,定型文\r\nよく使う,メール,taro@example.com\r\nよく使う,住所,\"東京都千代田区1-1\r\n2行目, カンマ入り\"\r\n仕事,ログイン,Pass1234word\r\n", new UTF8Encoding(true));
-            var c1 = Import.Clibor(cy);
+            File.WriteAllText(withHeader, "グループ,タイトル,定型文\r\nよく使う,メール,taro@example.com\r\nよく使う,住所,\"東京都千代田区1-1\r\n2行目, カンマ入り\"\r\n仕事,ログイン,Pass1234word\r\n", new UTF8Encoding(true));
+            var c1 = Import.Clibor(withHeader);
             Check(c1.Items.Count == 3, "見出しありの3件を読む（" + c1.Shape + "）");
             Check(c1.Items[1].text == "東京都千代田区1-1\r\n2行目, カンマ入り" && c1.Items[1].folder == "Clibor：よく使う",
                   "「…」の中の改行とカンマ・グループがフォルダに");
             Check(c1.Items[2].secret && c1.Items[2].name == "ログイン", "英数字の1語はパスワードの印・名前が付く");
             // 見出しなし2列・Shift_JIS
-            string kp = Path.Combine(cli, "仕事.csv");
-            File.WriteAllBytes(kp, Encoding.GetEncoding(932).GetBytes("お礼,いつもお世話になっております。ありがとうございました。\r\n署名,山田 花子（コミュニティセンター）\r\n"));
-            var c2 = Import.Clibor(kp);
+            string twoColumns = Path.Combine(cli, "仕事.csv");
+            File.WriteAllBytes(twoColumns, sjis.GetBytes("お礼,いつもお世話になっております。ありがとうございました。\r\n署名,山田 花子（コミュニティセンター）\r\n"));
+            var c2 = Import.Clibor(twoColumns);
             Check(c2.Items.Count == 2 && c2.Items[0].name == "お礼" && c2.Items[0].text.StartsWith("いつも") && c2.Items[0].folder == "Clibor：仕事",
                   "見出しなし2列・Shift_JIS・フォルダはファイル名（" + c2.Shape + "）");
             // 見出しなし3列（グループ・名前・中身）
-            string my = Path.Combine(cli, "まとめ.csv");
-            File.WriteAllText(my, "仕事,あいさつ,本日はよろしくお願いいたします。どうぞよろしく。\r\n仕事,締め,以上、よろしくお願いいたします。失礼いたします。\r\n私用,住所,東京都千代田区1-1 ずんだマンション101号室\r\n私用,電話,090-0000-0000 にご連絡ください\r\n", new UTF8Encoding(false));
-            var c3 = Import.Clibor(my);
+            string threeColumns = Path.Combine(cli, "まとめ.csv");
+            File.WriteAllText(threeColumns, "仕事,あいさつ,本日はよろしくお願いいたします。どうぞよろしく。\r\n仕事,締め,以上、よろしくお願いいたします。失礼いたします。\r\n私用,住所,東京都千代田区1-1 ずんだマンション101号室\r\n私用,電話,090-0000-0000 にご連絡ください\r\n", new UTF8Encoding(false));
+            var c3 = Import.Clibor(threeColumns);
             Check(c3.Items.Count == 4 && c3.Items[0].folder == "Clibor：仕事" && c3.Items[0].name == "あいさつ" && c3.Items[3].folder == "Clibor：私用", "見出しなし3列＝グループ・名前・中身を見分ける（" + c3.Shape + "）");
             // 見出しの別の言い方：「定型文グループ名」は「定型文（＝本文）」に化けないこと
-            string my2 = Path.Combine(cli, "clibor_ct_見出し.csv");
+            string groupHeader = Path.Combine(cli, "clibor_ct_見出し.csv");
             // The header "定型文グループ名" contains "定型文". A substring match would take it as the body
             // column, and then every text would be a group name, so the five texts must all
             // differ.
-            File.WriteAllText(my2, "定型文グループ名,タイトル,定型文,順番\r\nよく使う,あいさつ,おはようございます。本日もよろしく\r\nよく使う,締め,以上です。よろしくお願いします\r\nよく使う,住所,東京都千代田区1-1\r\nよく使う,電話,090-0000-0000\r\nよく使う,署名,山田 花子\r\n", new UTF8Encoding(true));
-            var c4 = Import.Clibor(my2);
+            File.WriteAllText(groupHeader, "定型文グループ名,タイトル,定型文,順番\r\nよく使う,あいさつ,おはようございます。本日もよろしく\r\nよく使う,締め,以上です。よろしくお願いします\r\nよく使う,住所,東京都千代田区1-1\r\nよく使う,電話,090-0000-0000\r\nよく使う,署名,山田 花子\r\n", new UTF8Encoding(true));
+            var c4 = Import.Clibor(groupHeader);
             Check(c4.Items.Count == 5 && c4.Items.Select(i => i.text).Distinct().Count() == 5 && c4.Items[0].name == "あいさつ"
                   && c4.Items[0].folder == "Clibor：よく使う", "「定型文グループ名」の列を中身と取り違えない（" + c4.Shape + "）");
 

@@ -24,13 +24,13 @@ namespace Clipbook
             Controls.Add(Ui.Label("もう1台でずんだコピペを使っているなら［もう1台から番号で受け取る］。はじめての PC なら［鍵を新しく作る］。", 20, 70, 440, 44, true));
             var code = Ui.Button("もう1台から番号で受け取る", 20, 124, 440, true);
             var nw = Ui.Button("鍵を新しく作る", 20, 170, 210);
-            var vk = Ui.Button("USB の控えから取り込む", 250, 170, 210);
+            var usb = Ui.Button("USB の控えから取り込む", 250, 170, 210);
             // Each button sets Choice before DialogResult, so the value is ready by the time
             // ShowDialog returns.
             code.Click += (s, e) => { Choice = "code"; DialogResult = DialogResult.OK; Close(); };
             nw.Click += (s, e) => { Choice = "new"; DialogResult = DialogResult.OK; Close(); };
-            vk.Click += (s, e) => { Choice = "import"; DialogResult = DialogResult.OK; Close(); };
-            Controls.Add(code); Controls.Add(nw); Controls.Add(vk);
+            usb.Click += (s, e) => { Choice = "import"; DialogResult = DialogResult.OK; Close(); };
+            Controls.Add(code); Controls.Add(nw); Controls.Add(usb);
             var later = new LinkLabel { Text = "あとで", Left = 20, Top = 226, Width = 100, Font = Ui.Small };
             // Closing by the link gives Cancel and leaves Choice unset.
             later.LinkClicked += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };

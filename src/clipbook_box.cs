@@ -52,8 +52,8 @@ namespace Clipbook
             {
                 aes.Mode = CipherMode.CBC; aes.Padding = PaddingMode.PKCS7;
                 aes.Key = enc; aes.IV = iv;
-                using (var enc2 = aes.CreateEncryptor())
-                    cipher = enc2.TransformFinalBlock(plain, 0, plain.Length);
+                using (var encryptor = aes.CreateEncryptor())
+                    cipher = encryptor.TransformFinalBlock(plain, 0, plain.Length);
             }
 
             // The body is built before the tag because the HMAC covers magic and IV as well as
