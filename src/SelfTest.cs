@@ -458,8 +458,7 @@ namespace Clipbook
             {
                 // All registry writes go under a scratch key in HKCU. The finally block at the end
                 // deletes this key even if a check throws.
-                var r = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\ZundaCopipeSelfTest");
-                try
+                using (var r = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\ZundaCopipeSelfTest"))
                 {
                     // 入っていた所（置き場の外＝自分を消しに行かない）に、本体と登録を置く
                     string root2 = Path.Combine(dir, "u-install");
@@ -473,10 +472,9 @@ namespace Clipbook
                     string other = Path.Combine(startup, "ほかのアプリ.lnk");
                     // This shortcut belongs to another app and must survive the uninstall.
                     File.WriteAllText(other, "x");
-                    var run = r.CreateSubKey(Setup.RunKeyPath);
                     // The second Run value must survive, which proves that only this app's value
                     // is removed.
-                    try { run.SetValue(Setup.RunValue, exe); run.SetValue("OtherApp", "keep"); } finally { if (run != null) run.Dispose(); }
+                    using (var run = r.CreateSubKey(Setup.RunKeyPath)) { run.SetValue(Setup.RunValue, exe); run.SetValue("OtherApp", "keep"); }
                     using (var k = r.CreateSubKey("Software\\Google\\Chrome\\NativeMessagingHosts\\com.soldatro.clipbook")) k.SetValue("", "x");
                     Setup.RegisterUninstall(r, exe);
                     // ［アプリ］の一覧に載る（消すと --uninstall を呼ぶ）
@@ -508,7 +506,6 @@ namespace Clipbook
                     Setup.Uninstall(r, startup, Path.Combine(dir, "u-none"), dataDrop, true, -1);
                     Check(!Directory.Exists(dataDrop), "「消す」を選ぶと定型文と履歴も消える");
                 }
-                finally { if (r != null) r.Dispose(); }
             }
             finally
             {

@@ -60,10 +60,7 @@ namespace Clipbook
             // ciphertext.
             byte[] body = Concat(Magic, iv, cipher);
             byte[] tag;
-            // using がない版でも確実に手放す
-            HMACSHA256 h = new HMACSHA256(mac);
-            try { tag = h.ComputeHash(body); }
-            finally { if (h != null) ((IDisposable)h).Dispose(); }
+            using (var h = new HMACSHA256(mac)) tag = h.ComputeHash(body);
 
             // 使い終えた部品は、ここから消す
             Array.Clear(enc, 0, enc.Length); Array.Clear(mac, 0, mac.Length);
