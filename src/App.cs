@@ -42,7 +42,7 @@ namespace Clipbook
         bool offeredClibor;                     // Clibor の書き出しを置いてあるか、この起動で1回だけ見に行く
         long followedUpTo = Store.Now();
 
-        /// <summary>錠を掛けている間にコピーされた物。開けたら店へ入れる（LOGBOOK の v0.3.4 と同じ）</summary>
+        /// <summary>錠を掛けている間にコピーされた物。開けたら店へ入れる</summary>
         private class Pending
         {
             public string Text;
@@ -54,7 +54,7 @@ namespace Clipbook
         public App(string data)
         {
             dataDir = data;
-            // 本物は、install.ps1 が置く土地。それ以外（test.ps1 が渡す隔離土地）は、違うものとして扱う — v0.9
+            // 本物は、ふだんの起動が使う土地。それ以外（--data で渡す隔離土地）は、違うものとして扱う
             TestMode = !String.Equals(data.TrimEnd('\\'),
                 System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "clipbook"),
                 StringComparison.OrdinalIgnoreCase);
@@ -63,7 +63,7 @@ namespace Clipbook
             host = new Host(this);
 
             listForm = new ListForm();
-            // ショートカットの記録と、起動中の書き換え（v0.9）
+            // ショートカットの記録と、起動中の書き換え
             hotkeys = new Shortcuts(data);
             listForm.Hotkeys = hotkeys;
             listForm.Chosen += PasteItem;
@@ -78,7 +78,7 @@ namespace Clipbook
             store.Changed += () =>
             {
                 if (listForm.Visible) listForm.SetItems(store.Visible());
-                if (Sync != null) Sync.Touch();     // 貼って、1秒も待たずに相手へ — v0.9
+                if (Sync != null) Sync.Touch();     // 貼って、1秒も待たずに相手へ
             };
 
             tray = new NotifyIcon
@@ -115,7 +115,7 @@ namespace Clipbook
             Microsoft.Win32.SystemEvents.SessionSwitch += OnSession;
             Microsoft.Win32.SystemEvents.PowerModeChanged += OnPower;
 
-            // クラウド同期。相手の店が届いたら合わせ直す（v0.9）
+            // クラウド同期。相手の店が届いたら合わせ直す
             Sync = TestMode ? null : new CloudSync(
                 System.IO.Path.Combine(data, "repo", "items"),
                 System.IO.Path.Combine(data, "cloud-state.json"),
@@ -138,12 +138,12 @@ namespace Clipbook
                 host.Invoke(new Func<Dictionary<string, object>>(() => OnRequest(req))));
             Log.Write("起きた " + Environment.MachineName + " 版 " + Clipbook.Setup.Version);
 
-            // テスト版には触れない（置きどころを勝手に書き換えない）— v0.9
+            // テスト版には触れない（置きどころを勝手に書き換えない）
             var me = Application.ExecutablePath;
             if (!TestMode && Clipbook.Setup.IsInstalled(me, Clipbook.Setup.InstallDir))
             {
                 Clipbook.Setup.CleanOld(Clipbook.Setup.InstallDir);          // 置いている最中に ふさがれて残った物
-                Clipbook.Setup.RegisterUninstall(me);               // 「アプリの追加と削除」に出す（v0.9）
+                Clipbook.Setup.RegisterUninstall(me);               // 「アプリの追加と削除」に出す
                 updateTimer = new System.Threading.Timer(_ =>
                 {
                     // CheckAndApply runs on a thread-pool timer; the relaunch and quit are posted
@@ -155,13 +155,13 @@ namespace Clipbook
                     }));
                 }, null, 30000, (int)TimeSpan.FromHours(6).TotalMilliseconds);
             }
-            // 起きた所で開けてよいか聞く。出す前に Application.Run を回しておく（v0.8 で 出なかった）
+            // 起きた所で開けてよいか聞く。出す前に Application.Run を回しておく
             host.BeginInvoke(new Action(() => AskUnlock("ずんだコピペが起きました。")));
         }
 
         // ---- 鍵 ----
 
-        /// <summary>開いていなければ、聞く（v0.8.1）</summary>
+        /// <summary>開いていなければ、聞く</summary>
         void AskUnlock(string why)
         {
             if (master != null) return;
@@ -178,7 +178,7 @@ namespace Clipbook
             asking = true;
             try
             {
-                // 次から 聞かないで 開く形（DPAPI）があれば、それで開く（v0.9.2）
+                // 次から 聞かないで 開く形（DPAPI）があれば、それで開く
                 var auto = keys.TryAuto();
                 if (auto != null) { Open(auto); return; }
                 if (!keys.Exists) { Setup(); return; }
@@ -204,7 +204,7 @@ namespace Clipbook
             finally { asking = false; }
         }
 
-        /// <summary>Windows のパスワードを変えた人へ（v0.9）。古い物で開いて、新しい物で包み直す</summary>
+        /// <summary>Windows のパスワードを変えた人へ。古い物で開いて、新しい物で包み直す</summary>
         void ChangedPassword()
         {
             string oldPw = PasswordForm.Ask("Windows のパスワードを変えた", "前の（古い）Windows のパスワードを入れてください。");
@@ -222,7 +222,7 @@ namespace Clipbook
             catch (BoxException e) { MessageBox.Show(e.Message, "ずんだコピペ"); }
         }
 
-        /// <summary>鍵がまだ無い PC で、作るか取り込むか選ぶ（v0.9）</summary>
+        /// <summary>鍵がまだ無い PC で、作るか取り込むか選ぶ</summary>
         void Setup()
         {
             string choice;
@@ -231,7 +231,7 @@ namespace Clipbook
                 if (w.ShowDialog() != DialogResult.OK) return;  // あとで決める。次に開けるとき また聞く
                 choice = w.Choice;
             }
-            if (choice == "code") { ReceiveHandoff(); return; }   // 使い回さない1行で渡す（v0.9.1）
+            if (choice == "code") { ReceiveHandoff(); return; }   // 使い回さない1行で渡す
             if (choice == "new")
             {
                 string pw = PasswordForm.Ask("鍵を新しく作る", "Windows のログインパスワードを入れてください（この PC で鍵を開けるときに使います）。");
@@ -247,7 +247,7 @@ namespace Clipbook
             }
             else
             {
-                // USB に控えがあれば見つけて、ファイルを選ばなくて済むようにする（v0.9）
+                // USB に控えがあれば見つけて、ファイルを選ばなくて済むようにする
                 string path = FindBackupOnUsb();
                 if (path == null)
                 {
@@ -272,7 +272,7 @@ namespace Clipbook
             }
         }
 
-        // ---- 同期の申し込み（v0.9）。この PC を つなぐ ----
+        // ---- 同期の申し込み。この PC を つなぐ ----
 
         /// <summary>この PC を 自分の購読に つなぐ。ブラウザで Google に入って、自動で戻る</summary>
         void LinkPc()
@@ -319,7 +319,7 @@ namespace Clipbook
         }
         string RepoDir { get { return System.IO.Path.Combine(dataDir, "repo"); } }
 
-        /// <summary>鍵を もう1台の PC へ 渡す（v0.9.1。鍵の控え.txt を 選ばせない版）。
+        /// <summary>鍵を もう1台の PC へ 渡す（鍵の控え.txt を 選ばせない版）。
         /// 使い回さない1行だけを出す。その1行で鍵を隠してあるので、置き場には 鍵は1本も行かない</summary>
         void GiveHandoff()
         {
@@ -354,7 +354,7 @@ namespace Clipbook
             try { if (slot != null && cloud.HandoffTake(slot) != null) Log.Write("渡しの鍵を置き場から消した（" + why + "）"); } catch { }
         }
 
-        /// <summary>もう1台の PC で出した番号を打って、鍵を もらう（v0.9.1）</summary>
+        /// <summary>もう1台の PC で出した番号を打って、鍵を もらう</summary>
         void ReceiveHandoff()
         {
             // A key already here is opened first, so the warning below can compare it and count
@@ -415,7 +415,7 @@ namespace Clipbook
                 var file = KeyStore.ExportBackup(master, dlg.SelectedPath);
                 Log.Write("鍵の控えを書き出した " + root);
                 MessageBox.Show("書き出しました：" + file + "\r\nファイル名は「コピペ帳の鍵の控え.txt」です。いま、そのファイルを選んだ状態でフォルダを開きます。", "ずんだコピペ");
-                // エクスプローラから選ばずに済むように 控え.txt を選んだ状態で開く（v0.9）。開けなくても 続ける
+                // エクスプローラから選ばずに済むように 控え.txt を選んだ状態で開く。開けなくても 続ける
                 try { Process.Start("explorer.exe", "/select,\"" + file + "\""); } catch { }
             }
         }
@@ -692,7 +692,7 @@ namespace Clipbook
 
         // ---- 定型文 ----
 
-        /// <summary>定型文にする／直す（v0.9）。一覧の ＋と、トレイの メニューから。保存したら true を返す</summary>
+        /// <summary>定型文にする／直す。一覧の ＋と、トレイの メニューから。保存したら true を返す</summary>
         public bool SaveSnippet(Item src)
         {
             if (master == null) return false;
@@ -748,7 +748,7 @@ namespace Clipbook
             SaveSnippet(new Item { text = text });
         }
 
-        /// <summary>直す画面（Chrome の拡張）からの頼み。パイプの向こうから来る（v0.9）</summary>
+        /// <summary>直す画面（Chrome の拡張）からの頼み。パイプの向こうから来る</summary>
         Dictionary<string, object> OnRequest(Dictionary<string, object> req)
         {
             var ans = new Dictionary<string, object>();
@@ -812,7 +812,7 @@ namespace Clipbook
             OfferCliborCsv(false);
         }
 
-        /// <summary>見つけて尋ねたら true。ボタンから押されたときは、この起動で もう尋ねていても もう一度見る（v0.9.2）</summary>
+        /// <summary>見つけて尋ねたら true。ボタンから押されたときは、この起動で もう尋ねていても もう一度見る</summary>
         bool OfferCliborCsv(bool fromButton)
         {
             if (master == null || TestMode) return false;
@@ -853,7 +853,7 @@ namespace Clipbook
                     files = dlg.FileNames;
                 }
             }
-            // 同じ文は 置かない（v0.9）
+            // 同じ文は 置かない
             var have = new HashSet<string>(store.Visible().Where(i => i.IsSnippet).Select(i => i.text ?? ""));
             int added = 0, dup = 0, skip = 0, secrets = 0;
             var report = new List<string>();
@@ -960,7 +960,7 @@ namespace Clipbook
             m.Items.Add("鍵の控えを USB に書き出す", null, (s, e) => ExportBackup());
             m.Items.Add("clipnote の定型文を取り込む", null, (s, e) => ImportClipnote());
             m.Items.Add("Clibor の定型文を取り込む（書き出した CSV）", null, (s, e) => ImportClibor());
-            // 同期の申し込み（v0.9）
+            // 同期の申し込み
             if (Sync != null && master != null && Sync.NeedLicense)
                 m.Items.Add("申し込む・この PC をつなぐ（最初の1か月無料）", null, (s, e) => LinkPc());
             if (Sync != null)
