@@ -227,7 +227,7 @@ public static class Setup {
     public static bool CheckAndApply(string exe) {
         try {
             // The tick query string and the no-cache header keep a cache from serving an old feed.
-            byte[] r1; Feed f = ParseFeed(Get(FeedUrl + "?t=" + DateTime.UtcNow.Ticks, out r1));
+            Feed f = ParseFeed(Get(FeedUrl + "?t=" + DateTime.UtcNow.Ticks, out _));
             if (!IsNewer(f.version, Version)) return false;
             byte[] bin; Get(f.url, out bin);
             Apply(exe, bin, f.sha256);
